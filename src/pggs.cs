@@ -5,7 +5,7 @@ using System.Net;
 
 namespace Dirt2_DDS_Tools
 {
-    class DdsArchive
+    public class DdsArchive
     {
         private Int32[] DXTheader;//存储dds文件头
         private String fname;//pggs文件名
@@ -19,7 +19,7 @@ namespace Dirt2_DDS_Tools
         public DdsArchive(String fnames)
         {
             fname = fnames;
-            DXTheader = new Int32[31];
+            DXTheader = new Int32[32];
             Entries = new DdsEntry[57];
             num = 0;
             ReadArchive();
@@ -27,7 +27,7 @@ namespace Dirt2_DDS_Tools
         //素材填写dds头
         private void wDXT(Int32 t2, Int32 t1, Char dxt)
         {
-            for (int i = 0; i < 31; i++)
+            for (int i = 0; i < 32; i++)
             {
                 DXTheader[i] = 0;
             }
@@ -89,7 +89,7 @@ namespace Dirt2_DDS_Tools
                 DdsStreams[i] = new MemoryStream();
                 BinaryWriter ddstmp = new BinaryWriter(DdsStreams[i]);
                 wDXT(Entries[i].Width, Entries[i].Height, Entries[i].type);
-                for (int j = 0; j < 31; j++)
+                for (int j = 0; j < 32; j++)
                 {
                     ddstmp.Write(DXTheader[j]);
                 }
@@ -112,8 +112,8 @@ namespace Dirt2_DDS_Tools
         //导出文件路径，必须位于导出目录内
         private static String ExportPath(String pth, String name)
         {
-            String baseDir = Path.GetFullPath(pth + "\\");
-            String full = Path.GetFullPath(pth + "\\" + name + ".dds");
+            String baseDir = Path.GetFullPath(pth + Path.DirectorySeparatorChar);
+            String full = Path.GetFullPath(pth + Path.DirectorySeparatorChar + name + ".dds");
             if (!full.StartsWith(baseDir, StringComparison.OrdinalIgnoreCase))
             {
                 throw new IOException("Invalid texture name: " + name);
@@ -210,7 +210,7 @@ namespace Dirt2_DDS_Tools
                 tmp = itex.ReadBytes((int)(Entries[i].picaddr - itex.BaseStream.Position));
                 outf.Write(tmp);
                 tmp = new byte[(int)(Entries[i].piclenth)];
-                DdsStreams[i].Seek(124, SeekOrigin.Begin);
+                DdsStreams[i].Seek(128, SeekOrigin.Begin);
                 DdsStreams[i].Read(tmp, 0, (int)(Entries[i].piclenth));
                 outf.Write(tmp);
                 itex.BaseStream.Seek(Entries[i].piclenth, SeekOrigin.Current);
@@ -220,7 +220,7 @@ namespace Dirt2_DDS_Tools
         }
     }
 
-    struct DdsEntry 
+    public struct DdsEntry 
     {
         public Int32 fsize;
         public Int32 Height;
