@@ -53,14 +53,17 @@ namespace Dirt2_DDS_Tools
         //读取分析
         public void ReadArchive()
         {
-            BinaryReader src = new BinaryReader(File.OpenRead(fname));
+            using BinaryReader src = new BinaryReader(File.OpenRead(fname));
             src.BaseStream.Seek(19058, SeekOrigin.Begin);
             //从固定地方读取分析dds数据
             byte flen;
             byte[] tmp = null;
             while (src.BaseStream.Position < src.BaseStream.Length)
             {
-                
+                if (num == Entries.Length)
+                {
+                    Array.Resize(ref Entries, num * 2);
+                }
                 Entries[num].fsize = IPAddress.NetworkToHostOrder(src.ReadInt32());
                 src.BaseStream.Seek(12, SeekOrigin.Current);
                 Entries[num].Height = IPAddress.NetworkToHostOrder(src.ReadInt32());
@@ -200,11 +203,11 @@ namespace Dirt2_DDS_Tools
             {
                 File.Delete(fnm);
             }
-            BinaryWriter outf = new BinaryWriter(File.Create(fnm));//新建恢复完的pggs
+            using BinaryWriter outf = new BinaryWriter(File.Create(fnm));//新建恢复完的pggs
             BinaryReader itex = new BinaryReader(tex);
             itex.BaseStream.Seek(0, SeekOrigin.Begin);
             i = 0;
-            while (itex.BaseStream.Position<itex.BaseStream.Length)
+            while (i < num)
             {
                 byte[] tmp = new byte[(int)(Entries[i].picaddr - itex.BaseStream.Position)];
                 tmp = itex.ReadBytes((int)(Entries[i].picaddr - itex.BaseStream.Position));
@@ -216,6 +219,7 @@ namespace Dirt2_DDS_Tools
                 itex.BaseStream.Seek(Entries[i].piclenth, SeekOrigin.Current);
                 i++;
             }
+            itex.BaseStream.CopyTo(outf.BaseStream);
             outf.Close();
         }
     }

@@ -28,6 +28,20 @@ public class DdsArchiveTests
     }
 
     [Fact]
+    public void ReadsMoreThan57Textures()
+    {
+        String pggs = Sample();
+        DdsArchive a = new DdsArchive(pggs);
+        byte[] data = File.ReadAllBytes(pggs);
+        int end = a.Entries[0].picaddr + a.Entries[0].piclenth;
+        for (int n = 0; n < 57; n++)
+        {
+            File.AppendAllBytes(pggs, data[end..]);
+        }
+        Assert.Equal(59, new DdsArchive(pggs).flist.Length);
+    }
+
+    [Fact]
     public void TextureIsDdsWith128ByteHeaderAndArchivePixels()
     {
         String pggs = Sample();
@@ -103,5 +117,15 @@ public class DdsArchiveTests
 
         b.SaveArchive(pggs, true);
         Assert.True(File.Exists(pggs + ".1.bak"));
+    }
+
+    [Fact]
+    public void SaveKeepsBytesAfterLastTexture()
+    {
+        String pggs = Sample();
+        File.AppendAllText(pggs, "tail");
+        byte[] original = File.ReadAllBytes(pggs);
+        new DdsArchive(pggs).SaveArchive(pggs, false);
+        Assert.Equal(original, File.ReadAllBytes(pggs));
     }
 }
