@@ -25,7 +25,7 @@ namespace Dirt2_DDS_Tools
             ReadArchive();
         }
         //素材填写dds头
-        private void wDXT(Int32 t2, Int32 t1, Char dxt)
+        private void wDXT(Int32 height, Int32 width, Char dxt)
         {
             for (int i = 0; i < 32; i++)
             {
@@ -34,8 +34,8 @@ namespace Dirt2_DDS_Tools
             DXTheader[0] = 542327876;
             DXTheader[1] = 124;
             DXTheader[2] = 135175;
-            DXTheader[3] = t2;
-            DXTheader[4] = t1;
+            DXTheader[3] = height;
+            DXTheader[4] = width;
             DXTheader[7] = 10;
             DXTheader[19] = 32;
             DXTheader[20] = 4;
