@@ -74,7 +74,6 @@ namespace Dirt2_DDS_Tools
                 Entries[num].type = src.ReadChar();
                 src.BaseStream.Seek(167, SeekOrigin.Current);
                 flen=src.ReadByte();
-                tmp = new byte[(int)(flen)];
                 tmp = src.ReadBytes(flen);
                 Entries[num].name = new ASCIIEncoding().GetString(tmp, 0, tmp.Length);
                 src.BaseStream.Seek(47, SeekOrigin.Current);
@@ -97,7 +96,6 @@ namespace Dirt2_DDS_Tools
                     ddstmp.Write(DXTheader[j]);
                 }
                 src.BaseStream.Seek(Entries[i].picaddr, SeekOrigin.Begin);
-                tmp = new byte[Entries[i].piclenth];
                 tmp = src.ReadBytes(Entries[i].piclenth);
                 ddstmp.Write(tmp);
             }
@@ -106,7 +104,6 @@ namespace Dirt2_DDS_Tools
             //复制分析数据
             src.BaseStream.Seek(0, SeekOrigin.Begin);
             byte[] btmp2;
-            btmp2 = new byte[src.BaseStream.Length];
             btmp2 = src.ReadBytes((int)(src.BaseStream.Length));
             tex = new MemoryStream(btmp2);
             src.Close();
@@ -176,8 +173,7 @@ namespace Dirt2_DDS_Tools
             if (((DdsStreams[i].Length - inf.BaseStream.Length) < 4096) && ((DdsStreams[i].Length - inf.BaseStream.Length) >= 0))
             {
                 inf.BaseStream.Seek(0, SeekOrigin.Begin);
-                byte[] btmp2 = new byte[inf.BaseStream.Length];
-                btmp2 = inf.ReadBytes((int)(inf.BaseStream.Length));
+                byte[] btmp2 = inf.ReadBytes((int)(inf.BaseStream.Length));
                 DdsStreams[i] = new MemoryStream(btmp2);
             }
             else
@@ -209,8 +205,7 @@ namespace Dirt2_DDS_Tools
             i = 0;
             while (i < num)
             {
-                byte[] tmp = new byte[(int)(Entries[i].picaddr - itex.BaseStream.Position)];
-                tmp = itex.ReadBytes((int)(Entries[i].picaddr - itex.BaseStream.Position));
+                byte[] tmp = itex.ReadBytes((int)(Entries[i].picaddr - itex.BaseStream.Position));
                 outf.Write(tmp);
                 tmp = new byte[(int)(Entries[i].piclenth)];
                 DdsStreams[i].Seek(128, SeekOrigin.Begin);
